@@ -20,6 +20,15 @@ public sealed record WineVintage(
 public sealed record WineGuide(string Pairings, string Serving);
 
 /// <summary>
+/// Catalog drink; Artwork and Thumbnail are bare file names.
+/// </summary>
+public sealed record Drink(
+	string Id,
+	string Name,
+	string Artwork,
+	string Thumbnail);
+
+/// <summary>
 /// Serving vessel.
 /// </summary>
 public sealed record Glass(
