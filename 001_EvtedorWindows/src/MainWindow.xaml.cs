@@ -50,8 +50,10 @@ public partial class MainWindow : Window
         Learn.IsChecked = state.Learn;
         Notes.Text = state.Notes;
         Groups.Text = string.Join(", ", state.Groups);
-        Photo.Source = File.Exists(state.Photo) ? new BitmapImage(new Uri(state.Photo)) : null;
+        ShowPhoto();
     }
+
+    void ShowPhoto() => Photo.Source = File.Exists(state.Photo) ? new BitmapImage(new Uri(state.Photo)) : null;
 
     async void Save_Click(object sender, RoutedEventArgs e) => await SaveAsync();
 
@@ -104,7 +106,7 @@ public partial class MainWindow : Window
         await StopCameraAsync();
         state = state with { Photo = path };
         await SaveAsync();
-        await ShowAsync((Drink)Drinks.SelectedItem);
+        ShowPhoto();
     }
 
     async Task StopCameraAsync()
