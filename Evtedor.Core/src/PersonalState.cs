@@ -1,6 +1,3 @@
-using System.Text.Json;
-using System.Text.Json.Nodes;
-
 namespace Evtedor.Core
 {
 	/// <summary>Notes, favorites, hidden flags, media.</summary>
