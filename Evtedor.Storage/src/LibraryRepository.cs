@@ -95,7 +95,7 @@ public sealed class LibraryRepository : IDisposable
         Directory.CreateDirectory(staging);
         try
         {
-            foreach (var (hash, bytes) in data.Photos) await File.WriteAllBytesAsync(Path.Combine(staging, hash), Convert.FromBase64String(bytes), ct);
+            foreach (var (hash, base64) in data.Photos) await File.WriteAllBytesAsync(Path.Combine(staging, hash), Convert.FromBase64String(base64), ct);
             var photoRoot = Path.Combine(root, "photos"); Directory.CreateDirectory(photoRoot);
             using var tx = connection.BeginTransaction();
             // Names are content hashes, so an existing file with the same name is kept rather than
